@@ -259,7 +259,7 @@ namespace FenraFen
 
             // Falls back to the shared background when no menu-specific sprite is assigned.
             Sprite activeMenuBg = mainMenuBackgroundSprite != null ? mainMenuBackgroundSprite : sharedBackgroundSprite;
-            RectTransform bg = UiFactory.CreateSpriteSlotImage(
+            Image bg = UiFactory.CreateSpriteSlotImage(
                 "MenuBackground",
                 _menu.transform,
                 activeMenuBg,

@@ -157,7 +157,7 @@ namespace FenraFen
         private IEnumerator Run()
         {
             // The phone is built only after the opening line has finished.
-            yield return Flow.Say(variant == PhoneSwipeVariant.Gardatix1 ? "phone1_start" : "phone2_start", 0.7f);
+            yield return Flow.Say(variant == PhoneSwipeVariant.First ? "phone1_start" : "phone2_start", 0.7f);
             BuildPhone();
         }
 
@@ -357,7 +357,7 @@ namespace FenraFen
         {
             string gardatixName = Flow != null ? Flow.GetLovedPersonName() : "Лиза";
 
-            if (variant != PhoneSwipeVariant.Gardatix1)
+            if (variant != PhoneSwipeVariant.First)
             {
                 return new ChatMessageData[]
                 {
@@ -756,7 +756,7 @@ namespace FenraFen
             string[] gardatix1Times = { "19:12", "19:13", "19:14", "19:14", "19:17", "19:17" };
             string[] gardatix2Times = { "19:20", "19:20", "19:21", "19:21", "19:22", "19:22" };
 
-            string[] times = variant == PhoneSwipeVariant.Gardatix1 ? gardatix1Times : gardatix2Times;
+            string[] times = variant == PhoneSwipeVariant.First ? gardatix1Times : gardatix2Times;
 
             // Indices outside the table get a fixed time, so a longer message list still shows
             // something.
@@ -832,7 +832,7 @@ namespace FenraFen
         {
             yield return new WaitForSeconds(0.7f);
 
-            if (variant == PhoneSwipeVariant.Gardatix1)
+            if (variant == PhoneSwipeVariant.First)
             {
                 yield return Flow.Say("phone1_end", 1f);
             }

@@ -1,0 +1,6 @@
+namespace FenraFen
+{
+    public class AudioCutMinigame : MemoryMiniGameBase
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace FenraFen
+{
+    public class PhotoTearMinigame : MemoryMiniGameBase
+    {
+        public PhotoTearVariant variant;
+    }
+}

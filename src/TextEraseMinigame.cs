@@ -1,0 +1,7 @@
+namespace FenraFen
+{
+    public class TextEraseMinigame : MemoryMiniGameBase
+    {
+        public TextEraseVariant variant;
+    }
+}
