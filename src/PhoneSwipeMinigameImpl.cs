@@ -704,6 +704,7 @@ namespace FenraFen
                 // anchor.
                 bool isIncoming = messageObject.name.EndsWith("_Incoming", StringComparison.Ordinal);
                 ApplyMessageRect(rt, isIncoming, currentY);
+                messageObject.GetComponent<ChatBubbleView>().CacheStartPosition();
                 currentY += rt.sizeDelta.y + spacing;
             }
         }
