@@ -24,7 +24,7 @@ public class Player
         AddLayer(canvas, "MemoryBorder").AddComponent<MemoryBorderView>();
         AddLayer(canvas, "Fade").AddComponent<FadeView>();
         AddLayer(canvas, "Narrator").AddComponent<NarratorView>();
-        new GameObject("Audio").AddComponent<SimpleAudioManager>();
+        new GameObject("AudioManager").AddComponent<SimpleAudioManager>();
         new GameObject("GameFlow").AddComponent<GameFlowController>();
         Engine.RunFrame();
     }
