@@ -29,7 +29,6 @@ namespace FenraFen
         private static readonly Color VoiceTint = new Color(0.93f, 0.62f, 0.45f);
         private static readonly Color PlainBarColor = new Color(0.5f, 0.52f, 0.56f);
 
-        private bool _setupCreatedBackground;
         private bool _completionStarted;
         private int _voiceLeft;
         private Coroutine _playRoutine;
@@ -37,22 +36,9 @@ namespace FenraFen
 
         protected override void OnSetup()
         {
-            // Runs once per instance; an existing Background child counts as done.
-            if (_setupCreatedBackground) return;
-            if (transform.Find("Background") != null)
-            {
-                _setupCreatedBackground = true;
-                return;
-            }
-
-            Sprite sprite = Flow == null ? null
+            EnsureBackground(Flow == null ? null
                 : Flow.audioPanelBackgroundSprite != null ? Flow.audioPanelBackgroundSprite
-                : Flow.GetDefaultBackgroundSprite();
-            Image background = UiFactory.CreateSpriteSlotImage("Background", transform, sprite, new Color(0.014f, 0.014f, 0.017f), false);
-            UiFactory.Stretch(background.gameObject, 0, 0, 0, 0);
-            background.raycastTarget = false;
-            background.transform.SetAsFirstSibling();
-            _setupCreatedBackground = true;
+                : Flow.GetDefaultBackgroundSprite(), new Color(0.014f, 0.014f, 0.017f));
         }
 
         protected override void OnBegin()

@@ -29,35 +29,14 @@ namespace FenraFen
         private static readonly string[] NodeKeys = { "Name", "Photo", "Messages", "Voice", "Mug" };
 
         private readonly MemoryArrowView[] _arrows = new MemoryArrowView[5];
-        private bool _setupCreatedBackground;
         private bool _completionStarted;
         private Coroutine _flashRoutine;
 
         protected override void OnSetup()
         {
-            // Runs once per instance. An existing child named Background counts as done, so
-            // backgrounds never stack.
-            if (_setupCreatedBackground) return;
-            if (transform.Find("Background") != null)
-            {
-                _setupCreatedBackground = true;
-                return;
-            }
-
-            Sprite sprite = Flow == null ? null
+            EnsureBackground(Flow == null ? null
                 : Flow.memoryLinksBackgroundSprite != null ? Flow.memoryLinksBackgroundSprite
-                : Flow.GetDefaultBackgroundSprite();
-            Image backgroundImage = UiFactory.CreateSpriteSlotImage(
-                "Background",
-                transform,
-                sprite,
-                new Color(0.014f, 0.014f, 0.017f),
-                false
-            );
-            UiFactory.Stretch(backgroundImage.gameObject, 0, 0, 0, 0);
-            backgroundImage.raycastTarget = false;
-            backgroundImage.transform.SetAsFirstSibling();
-            _setupCreatedBackground = true;
+                : Flow.GetDefaultBackgroundSprite(), new Color(0.014f, 0.014f, 0.017f));
         }
 
         protected override void OnBegin()

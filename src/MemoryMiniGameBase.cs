@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace FenraFen
 {
@@ -31,6 +32,19 @@ namespace FenraFen
 
         protected virtual void OnBegin()
         {
+        }
+
+        /// <summary>
+        /// Adds a full-size Background behind everything else, once: an existing child of that
+        /// name counts. It takes no raycasts.
+        /// </summary>
+        protected void EnsureBackground(Sprite sprite, Color fallback)
+        {
+            if (transform.Find("Background") != null) return;
+            Image background = UiFactory.CreateSpriteSlotImage("Background", transform, sprite, fallback, false);
+            UiFactory.Stretch(background.gameObject, 0f, 0f, 0f, 0f);
+            background.raycastTarget = false;
+            background.transform.SetAsFirstSibling();
         }
 
         protected void Complete()

@@ -28,32 +28,13 @@ namespace FenraFen
         private static readonly Color PieceFallbackColor = new Color(0.8f, 0.75f, 0.64f);
         private static readonly Color ShadowFallbackColor = new Color(0.02f, 0.02f, 0.025f, 0.94f);
 
-        private bool _setupCreatedBackground;
         private bool _completionStarted;
         private int _tornCount;
         private GameObject _photoFallbackLabel;
 
         protected override void OnSetup()
         {
-            // Runs once per instance. An existing child named Background counts as done.
-            if (_setupCreatedBackground) return;
-            if (transform.Find("Background") != null)
-            {
-                _setupCreatedBackground = true;
-                return;
-            }
-
-            Image backgroundImage = UiFactory.CreateSpriteSlotImage(
-                "Background",
-                transform,
-                Flow != null ? Flow.GetDefaultBackgroundSprite() : null,
-                new Color(0.014f, 0.014f, 0.017f),
-                false
-            );
-            UiFactory.Stretch(backgroundImage.gameObject, 0, 0, 0, 0);
-            backgroundImage.raycastTarget = false;
-            backgroundImage.transform.SetAsFirstSibling();
-            _setupCreatedBackground = true;
+            EnsureBackground(Flow != null ? Flow.GetDefaultBackgroundSprite() : null, new Color(0.014f, 0.014f, 0.017f));
         }
 
         protected override void OnBegin()

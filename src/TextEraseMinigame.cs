@@ -33,21 +33,12 @@ namespace FenraFen
         private readonly List<GameObject> _lineObjects = new List<GameObject>();
         private int _tokenCount;
         private int _erasedCount;
-        private bool _setupCreatedBackground;
         private bool _completionStarted;
 
         protected override void OnSetup()
         {
-            // Runs once per instance; an existing Background child counts as done.
-            if (_setupCreatedBackground) return;
-            _setupCreatedBackground = true;
-            if (transform.Find("Background") != null) return;
-
-            Sprite sprite = Flow.textBackgroundSprite != null ? Flow.textBackgroundSprite : Flow.GetDefaultBackgroundSprite();
-            Image background = UiFactory.CreateSpriteSlotImage("Background", transform, sprite, new Color(0.014f, 0.013f, 0.017f), false);
-            UiFactory.Stretch(background.gameObject, 0, 0, 0, 0);
-            background.raycastTarget = false;
-            background.transform.SetAsFirstSibling();
+            EnsureBackground(Flow.textBackgroundSprite != null ? Flow.textBackgroundSprite : Flow.GetDefaultBackgroundSprite(),
+                new Color(0.014f, 0.013f, 0.017f));
         }
 
         protected override void OnBegin()
