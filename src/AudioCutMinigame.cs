@@ -32,7 +32,6 @@ namespace FenraFen
         private bool _completionStarted;
         private int _voiceLeft;
         private Coroutine _playRoutine;
-        private CanvasGroup _nextButtonGroup;
 
         protected override void OnSetup()
         {
@@ -199,7 +198,7 @@ namespace FenraFen
         private IEnumerator EndRoutine()
         {
             yield return Flow.Say("audio_end", 1f);
-            yield return ShowNextButtonRoutine();
+            yield return FadeInButton(nextButton, nextButtonFadeDuration);
         }
 
         private void CreateRuntimeNextButton()
@@ -213,22 +212,6 @@ namespace FenraFen
             if (Flow != null) Flow.ApplyButtonArt(nextButton, sprite);
         }
 
-        private IEnumerator ShowNextButtonRoutine()
-        {
-            if (nextButton == null) yield break;
-            nextButton.gameObject.SetActive(true);
-            // Invisible and unclickable until the fade has finished.
-            float duration = Mathf.Max(0.02f, nextButtonFadeDuration);
-            for (float t = 0f; t < duration; t += Time.deltaTime)
-            {
-                _nextButtonGroup.alpha = Mathf.Clamp01(t / duration);
-                yield return null;
-            }
-            _nextButtonGroup.alpha = 1f;
-            _nextButtonGroup.interactable = true;
-            _nextButtonGroup.blocksRaycasts = true;
-        }
-
         private void HideNextButtonImmediate()
         {
             if (nextButton == null) return;
@@ -237,11 +220,11 @@ namespace FenraFen
             // Cleared first so repeated runs do not stack finish handlers.
             nextButton.onClick.RemoveAllListeners();
             nextButton.onClick.AddListener(FinishAfterNext);
-            _nextButtonGroup = nextButton.GetComponent<CanvasGroup>();
-            if (_nextButtonGroup == null) _nextButtonGroup = nextButton.gameObject.AddComponent<CanvasGroup>();
-            _nextButtonGroup.alpha = 0f;
-            _nextButtonGroup.interactable = false;
-            _nextButtonGroup.blocksRaycasts = false;
+            CanvasGroup group = nextButton.GetComponent<CanvasGroup>();
+            if (group == null) group = nextButton.gameObject.AddComponent<CanvasGroup>();
+            group.alpha = 0f;
+            group.interactable = false;
+            group.blocksRaycasts = false;
         }
 
         private void FinishAfterNext()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -45,6 +46,28 @@ namespace FenraFen
             UiFactory.Stretch(background.gameObject, 0f, 0f, 0f, 0f);
             background.raycastTarget = false;
             background.transform.SetAsFirstSibling();
+        }
+
+        /// <summary>
+        /// Shows the button and fades it in through its CanvasGroup; it takes clicks only once the
+        /// fade has finished.
+        /// </summary>
+        protected static IEnumerator FadeInButton(Button button, float duration)
+        {
+            button.gameObject.SetActive(true);
+            CanvasGroup group = button.GetComponent<CanvasGroup>();
+            if (group == null) group = button.gameObject.AddComponent<CanvasGroup>();
+            group.interactable = false;
+            group.blocksRaycasts = false;
+            duration = Mathf.Max(0.02f, duration);
+            for (float t = 0f; t < duration; t += Time.deltaTime)
+            {
+                group.alpha = Mathf.Clamp01(t / duration);
+                yield return null;
+            }
+            group.alpha = 1f;
+            group.interactable = true;
+            group.blocksRaycasts = true;
         }
 
         protected void Complete()

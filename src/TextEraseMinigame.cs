@@ -230,22 +230,8 @@ namespace FenraFen
                 ? "Осталось меньше слов.\nИ меньше того, кто их помнил."
                 : "Имя стало слабее.\nПамять ещё держится.\n\nПока держится.", 2.2f);
 
-            // Stays invisible and unclickable until the fade has finished.
             nextButton.interactable = true;
-            nextButton.gameObject.SetActive(true);
-            CanvasGroup group = nextButton.GetComponent<CanvasGroup>();
-            if (group == null) group = nextButton.gameObject.AddComponent<CanvasGroup>();
-            group.interactable = false;
-            group.blocksRaycasts = false;
-            float duration = Mathf.Max(0.02f, nextButtonFadeDuration);
-            for (float t = 0f; t < duration; t += Time.deltaTime)
-            {
-                group.alpha = Mathf.Clamp01(t / duration);
-                yield return null;
-            }
-            group.alpha = 1f;
-            group.interactable = true;
-            group.blocksRaycasts = true;
+            yield return FadeInButton(nextButton, nextButtonFadeDuration);
         }
 
         private void CreateRuntimeNextButton(Transform parent)
