@@ -34,11 +34,12 @@ public class AudioCutTests
     }
 
     [Fact]
-    public void CuttingTheFourVoiceSegmentsBringsAudioEndAndNext()
+    public void CuttingTheFourVoiceSegmentsBringsAudioEndAndNextWhilePlainOnesStay()
     {
         using var s = new Session();
         Session.Get<NarratorView>().lines.Add(new NarratorView.NarratorLine("audio_end", "Голос стёрт."));
         Begin(s);
+        s.Run("click Segment2", "click Segment8");
         s.Run("click Segment1", "click Segment3", "click Segment5");
         Assert.Null(s.Find("Segment1"));
         Assert.Null(s.Find("NextButton"));
@@ -47,28 +48,9 @@ public class AudioCutTests
         s.Run("wait 1.5");
         Assert.Contains("NextButton [interactable]\n", s.Show() + "\n");
         Assert.Contains("Text \"Далее  →\"", s.Show());
-    }
-
-    [Fact]
-    public void PlainSegmentStays()
-    {
-        using var s = new Session();
-        Begin(s);
-        s.Run("click Segment2", "click Segment8");
-        Assert.NotNull(s.Find("Segment2"));
-        Assert.NotNull(s.Find("Segment8"));
-        CutVoice(s);
-        s.Run("wait 1.5");
         for (int i = 2; i <= 8; i += 2) Assert.NotNull(s.Find("Segment" + i));
-    }
 
-    [Fact]
-    public void NextCompletesTheStepOnce()
-    {
-        using var s = new Session();
-        Begin(s);
-        CutVoice(s);
-        s.Run("wait 1.5", "click NextButton", "click NextButton");
+        s.Run("click NextButton", "click NextButton");
         Assert.Equal(1, s.Completions);
     }
 
