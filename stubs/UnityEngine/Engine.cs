@@ -136,7 +136,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime => 0.02f;
-        public static float unscaledDeltaTime => deltaTime;
         public static float time { get; internal set; }
         public static int frameCount { get; internal set; }
     }
@@ -152,8 +151,6 @@ namespace UnityEngine
     {
         /// <summary>Set by Quit; the player ends when it sees it.</summary>
         public static bool quitRequested { get; internal set; }
-
-        public static bool isPlaying => true;
 
         public static void Quit() => quitRequested = true;
     }
@@ -186,7 +183,6 @@ namespace UnityEngine
             }
         }
 
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static int GetInt(string key, int defaultValue = 0) =>
             Values.TryGetValue(key, out string v) && int.TryParse(v, out int i) ? i : defaultValue;
         public static string GetString(string key, string defaultValue = "") =>
@@ -227,7 +223,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextureFormat { RGBA32 }
 
     public class Font : Object { }
@@ -276,10 +271,8 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public float length { get; private set; }
+        public float length { get; }
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, length = (float)lengthSamples / frequency };
     }
 
     public class AudioSource : Behaviour

@@ -34,17 +34,13 @@ namespace UnityEngine.UI
         public string text { get => _text; set => _text = value ?? ""; }
         public Font font;
         public int fontSize = 14;
-        public FontStyle fontStyle;
         public TextAnchor alignment;
         public HorizontalWrapMode horizontalOverflow;
         public VerticalWrapMode verticalOverflow;
         public bool resizeTextForBestFit;
-        public bool supportRichText = true;
 
         // Estimated: a character is half the font size wide, a line 1.15 times its height.
         float CharWidth => fontSize * 0.5f;
-
-        public float preferredWidth => _text.Split('\n').Max(l => l.Length) * CharWidth;
 
         public float preferredHeight
         {
@@ -66,7 +62,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance = new Vector2(1f, -1f);
-        public bool useGraphicAlpha = true;
     }
 
     public class Outline : Shadow { }
@@ -151,9 +146,7 @@ namespace UnityEngine.UI
 
         public float minValue;
         public float maxValue = 1f;
-        public bool wholeNumbers;
         public RectTransform fillRect;
-        public RectTransform handleRect;
         public SliderEvent onValueChanged { get; } = new SliderEvent();
 
         public float normalizedValue => Mathf.InverseLerp(minValue, maxValue, _value);
@@ -163,7 +156,7 @@ namespace UnityEngine.UI
             get => _value;
             set
             {
-                float clamped = Mathf.Clamp(wholeNumbers ? Mathf.RoundToInt(value) : value, minValue, maxValue);
+                float clamped = Mathf.Clamp(value, minValue, maxValue);
                 if (_value == clamped) return;
                 _value = clamped;
                 if (fillRect != null) fillRect.anchorMax = new Vector2(normalizedValue, fillRect.anchorMax.y);
