@@ -272,7 +272,6 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         public float length { get; }
-
     }
 
     public class AudioSource : Behaviour

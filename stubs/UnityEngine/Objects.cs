@@ -231,8 +231,7 @@ namespace UnityEngine
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             bool wasActive = gameObject.activeInHierarchy;
-            if (_parent != null) _parent.children.Remove(this);
-            else Engine.Roots.Remove(gameObject);
+            DetachFromParent();
             _parent = newParent;
             if (_parent != null) _parent.children.Add(this);
             else Engine.Roots.Add(gameObject);
