@@ -173,17 +173,33 @@ public class Player
         return target.transform.LocalToScreen(new Vector2(rect.xMin + rect.width * fx, rect.yMin + rect.height * fy));
     }
 
+    /// <summary>What the engine's raycaster hits at a screen point: the last drawn object that takes raycasts there.</summary>
+    static GameObject HitAt(Vector2 point) =>
+        Drawn().Select(d => d.obj).LastOrDefault(o => EventSystem.TakesRaycasts(o)
+            && o.transform is RectTransform rect && rect.rect.Contains(rect.ScreenToLocal(point)));
+
+    /// <summary>The object hit at fractions of the target's rect; what the command prints where that is not the target or a child.</summary>
+    static GameObject Press(string name, GameObject target, Vector2 point, out string output)
+    {
+        GameObject hit = HitAt(point);
+        Transform t = hit?.transform;
+        while (t != null && t != target.transform) t = t.parent;
+        output = t != null ? "" : hit == null ? "nothing is hit at that point of " + name : name + " is covered by " + hit.name;
+        return hit;
+    }
+
     static string Click(string name)
     {
         GameObject target = Target(name, out string error);
         if (target == null) return error;
         var data = new PointerEventData { position = PointIn(target, 0.5f, 0.5f) };
-        data.pressPosition = data.position;
-        EventSystem.Send<IPointerEnterHandler>(target, data, (h, e) => h.OnPointerEnter(e));
-        EventSystem.Send<IPointerDownHandler>(target, data, (h, e) => h.OnPointerDown(e));
-        EventSystem.Send<IPointerUpHandler>(target, data, (h, e) => h.OnPointerUp(e));
-        EventSystem.Send<IPointerClickHandler>(target, data, (h, e) => h.OnPointerClick(e));
-        return "";
+        GameObject hit = Press(name, target, data.position, out string output);
+        if (hit == null) return output;
+        EventSystem.Send<IPointerEnterHandler>(hit, data, (h, e) => h.OnPointerEnter(e));
+        EventSystem.Send<IPointerDownHandler>(hit, data, (h, e) => h.OnPointerDown(e));
+        EventSystem.Send<IPointerUpHandler>(hit, data, (h, e) => h.OnPointerUp(e));
+        EventSystem.Send<IPointerClickHandler>(hit, data, (h, e) => h.OnPointerClick(e));
+        return output;
     }
 
     static string Drag(string name, float[] args)
@@ -194,26 +210,22 @@ public class Player
         int steps = args.Length > 4 ? Math.Max(1, (int)args[4]) : 10;
         Vector2 from = PointIn(target, args[0], args[1]);
         Vector2 to = PointIn(target, args[2], args[3]);
-        var data = new PointerEventData { position = from, pressPosition = from };
-        EventSystem.Send<IPointerDownHandler>(target, data, (h, e) => h.OnPointerDown(e));
-        for (int i = 1; i <= steps && target.activeInHierarchy; i++)
+        var data = new PointerEventData { position = from };
+        GameObject hit = Press(name, target, from, out string output);
+        if (hit == null) return output;
+        EventSystem.Send<IPointerDownHandler>(hit, data, (h, e) => h.OnPointerDown(e));
+        for (int i = 1; i <= steps && hit.activeInHierarchy; i++)
         {
             Engine.RunFrame();
             Vector2 next = Vector2.Lerp(from, to, (float)i / steps);
             data.delta = next - data.position;
             data.position = next;
-            if (i == 1)
-            {
-                data.dragging = true;
-                EventSystem.Send<IBeginDragHandler>(target, data, (h, e) => h.OnBeginDrag(e));
-            }
-            EventSystem.Send<IDragHandler>(target, data, (h, e) => h.OnDrag(e));
+            EventSystem.Send<IDragHandler>(hit, data, (h, e) => h.OnDrag(e));
         }
-        if (!target.activeInHierarchy) return "";
+        if (!hit.activeInHierarchy) return output;
         data.delta = Vector2.zero;
-        EventSystem.Send<IPointerUpHandler>(target, data, (h, e) => h.OnPointerUp(e));
-        EventSystem.Send<IEndDragHandler>(target, data, (h, e) => h.OnEndDrag(e));
-        return "";
+        EventSystem.Send<IPointerUpHandler>(hit, data, (h, e) => h.OnPointerUp(e));
+        return output;
     }
 
     static string Type(string name, string text)
