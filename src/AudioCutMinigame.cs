@@ -79,7 +79,13 @@ namespace FenraFen
             {
                 Image panel = UiFactory.CreateSpriteSlotImage("VoiceMessagePanel", transform,
                     Flow != null ? Flow.audioPanelSprite : null, new Color(0.07f, 0.075f, 0.085f), false);
-                UiFactory.SetAnchored(panel.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(960, 240));
+                UiFactory.SetAnchored(
+                    panel.rectTransform,
+                    new Vector2(0.5f, 0.5f),
+                    new Vector2(0.5f, 0.5f),
+                    Vector2.zero,
+                    new Vector2(960, 240)
+                );
                 panel.raycastTarget = false;
                 panelRoot = panel.rectTransform;
             }
@@ -116,7 +122,13 @@ namespace FenraFen
             Sprite sprite = Flow != null ? Flow.audioPlayButtonSprite : null;
             playButton = UiFactory.CreateButton("PlayButton", panelRoot, sprite != null ? string.Empty : "▶",
                 new Vector2(90, 90), new Color(0.16f, 0.16f, 0.18f), new Color(0.92f, 0.9f, 0.86f));
-            UiFactory.SetAnchored(playButton.GetComponent<RectTransform>(), new Vector2(0.08f, 0.5f), new Vector2(0.08f, 0.5f), Vector2.zero, new Vector2(90, 90));
+            UiFactory.SetAnchored(
+                playButton.GetComponent<RectTransform>(),
+                new Vector2(0.08f, 0.5f),
+                new Vector2(0.08f, 0.5f),
+                Vector2.zero,
+                new Vector2(90, 90)
+            );
             playButton.GetComponentInChildren<Text>().raycastTarget = false;
             if (Flow != null) Flow.ApplyButtonArt(playButton, sprite);
         }
@@ -124,13 +136,23 @@ namespace FenraFen
         private void CreateSegments()
         {
             GameObject row = UiFactory.CreateUIObject("WaveformRow", panelRoot);
-            UiFactory.SetAnchored(row.GetComponent<RectTransform>(), new Vector2(0.16f, 0.2f), new Vector2(0.96f, 0.8f));
+            UiFactory.SetAnchored(
+                row.GetComponent<RectTransform>(),
+                new Vector2(0.16f, 0.2f),
+                new Vector2(0.96f, 0.8f)
+            );
 
             Sprite sprite = Flow != null ? Flow.audioSegmentSprite : null;
             segments = new Image[SegmentCount];
             for (int i = 0; i < SegmentCount; i++)
             {
-                Image segment = UiFactory.CreateSpriteSlotImage("Segment" + (i + 1), row.transform, sprite, PlainBarColor, false);
+                Image segment = UiFactory.CreateSpriteSlotImage(
+                    "Segment" + (i + 1),
+                    row.transform,
+                    sprite,
+                    PlainBarColor,
+                    false
+                );
                 float h = SegmentHeights[i];
                 UiFactory.SetAnchored(segment.rectTransform,
                     new Vector2((i + 0.1f) / SegmentCount, (1f - h) / 2f),
@@ -204,9 +226,21 @@ namespace FenraFen
         private void CreateRuntimeNextButton()
         {
             Sprite sprite = Flow != null ? Flow.audioNextButtonSprite : null;
-            nextButton = UiFactory.CreateButton("NextButton", transform, sprite != null ? string.Empty : "Далее  →",
-                new Vector2(160, 50), new Color(0, 0, 0, 0), new Color(0.84f, 0.74f, 0.58f, 0.92f));
-            UiFactory.SetAnchored(nextButton.GetComponent<RectTransform>(), new Vector2(0.5f, 0.3f), new Vector2(0.5f, 0.3f), Vector2.zero, new Vector2(160, 50));
+            nextButton = UiFactory.CreateButton(
+                "NextButton",
+                transform,
+                sprite != null ? string.Empty : "Далее  →",
+                new Vector2(160, 50),
+                new Color(0, 0, 0, 0),
+                new Color(0.84f, 0.74f, 0.58f, 0.92f)
+            );
+            UiFactory.SetAnchored(
+                nextButton.GetComponent<RectTransform>(),
+                new Vector2(0.5f, 0.3f),
+                new Vector2(0.5f, 0.3f),
+                Vector2.zero,
+                new Vector2(160, 50)
+            );
             nextButton.transition = Selectable.Transition.None;
             nextButton.GetComponentInChildren<Text>().raycastTarget = false;
             if (Flow != null) Flow.ApplyButtonArt(nextButton, sprite);

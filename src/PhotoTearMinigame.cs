@@ -34,7 +34,10 @@ namespace FenraFen
 
         protected override void OnSetup()
         {
-            EnsureBackground(Flow != null ? Flow.GetDefaultBackgroundSprite() : null, new Color(0.014f, 0.014f, 0.017f));
+            EnsureBackground(
+                Flow != null ? Flow.GetDefaultBackgroundSprite() : null,
+                new Color(0.014f, 0.014f, 0.017f)
+            );
         }
 
         protected override void OnBegin()
@@ -64,12 +67,25 @@ namespace FenraFen
         {
             GameObject root = UiFactory.CreateUIObject("PhotoRoot", transform);
             photoRoot = root.GetComponent<RectTransform>();
-            UiFactory.SetAnchored(photoRoot, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(600, 420));
+            UiFactory.SetAnchored(
+                photoRoot,
+                new Vector2(0.5f, 0.5f),
+                new Vector2(0.5f, 0.5f),
+                Vector2.zero,
+                new Vector2(600, 420)
+            );
 
             photoImage = UiFactory.CreateSpriteSlotImage("PhotoImage", root.transform, null, PhotoFallbackColor, true);
             UiFactory.Stretch(photoImage.gameObject, 0, 0, 0, 0);
             photoImage.raycastTarget = false;
-            Text label = UiFactory.CreateText("FallbackPhotoText", photoImage.transform, "Фото", 34, TextAnchor.MiddleCenter, new Color(0.12f, 0.1f, 0.09f));
+            Text label = UiFactory.CreateText(
+                "FallbackPhotoText",
+                photoImage.transform,
+                "Фото",
+                34,
+                TextAnchor.MiddleCenter,
+                new Color(0.12f, 0.1f, 0.09f)
+            );
             UiFactory.Stretch(label.gameObject, 0, 0, 0, 0);
             label.raycastTarget = false;
             _photoFallbackLabel = label.gameObject;
@@ -90,8 +106,20 @@ namespace FenraFen
             tearPieces = new TearPieceView[positions.Length];
             for (int i = 0; i < positions.Length; i++)
             {
-                Image piece = UiFactory.CreateSpriteSlotImage("Piece" + (i + 1), pieces.transform, sprites[i], PieceFallbackColor, true);
-                UiFactory.SetAnchored(piece.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), positions[i], new Vector2(170, 130));
+                Image piece = UiFactory.CreateSpriteSlotImage(
+                    "Piece" + (i + 1),
+                    pieces.transform,
+                    sprites[i],
+                    PieceFallbackColor,
+                    true
+                );
+                UiFactory.SetAnchored(
+                    piece.rectTransform,
+                    new Vector2(0.5f, 0.5f),
+                    new Vector2(0.5f, 0.5f),
+                    positions[i],
+                    new Vector2(170, 130)
+                );
                 tearPieces[i] = piece.gameObject.AddComponent<TearPieceView>();
             }
 
@@ -100,7 +128,13 @@ namespace FenraFen
             memoryFilterImage.raycastTarget = false;
 
             // The cover is set before the view is added, so its Awake captures it as the source.
-            Image shadow = UiFactory.CreateSpriteSlotImage("ShadowOverlay", root.transform, Flow.photo2ShadowOverlaySprite, ShadowFallbackColor, false);
+            Image shadow = UiFactory.CreateSpriteSlotImage(
+                "ShadowOverlay",
+                root.transform,
+                Flow.photo2ShadowOverlaySprite,
+                ShadowFallbackColor,
+                false
+            );
             UiFactory.Stretch(shadow.gameObject, 0, 0, 0, 0);
             shadowOverlay = shadow.gameObject.AddComponent<ErasableOverlayView>();
         }

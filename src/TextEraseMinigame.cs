@@ -37,8 +37,10 @@ namespace FenraFen
 
         protected override void OnSetup()
         {
-            EnsureBackground(Flow.textBackgroundSprite != null ? Flow.textBackgroundSprite : Flow.GetDefaultBackgroundSprite(),
-                new Color(0.014f, 0.013f, 0.017f));
+            EnsureBackground(
+                Flow.textBackgroundSprite != null ? Flow.textBackgroundSprite : Flow.GetDefaultBackgroundSprite(),
+                new Color(0.014f, 0.013f, 0.017f)
+            );
         }
 
         protected override void OnBegin()
@@ -83,16 +85,40 @@ namespace FenraFen
         {
             if (textRoot == null || linesRoot == null)
             {
-                Image panel = UiFactory.CreateSpriteSlotImage("TextPanel", transform, Flow.textMemoryBorderSprite, new Color(0.03f, 0.03f, 0.035f, 0.6f), false);
-                UiFactory.SetAnchored(panel.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1200, 520));
+                Image panel = UiFactory.CreateSpriteSlotImage(
+                    "TextPanel",
+                    transform,
+                    Flow.textMemoryBorderSprite,
+                    new Color(0.03f, 0.03f, 0.035f, 0.6f),
+                    false
+                );
+                UiFactory.SetAnchored(
+                    panel.rectTransform,
+                    new Vector2(0.5f, 0.5f),
+                    new Vector2(0.5f, 0.5f),
+                    Vector2.zero,
+                    new Vector2(1200, 520)
+                );
                 panel.raycastTarget = false;
                 textRoot = panel.rectTransform;
 
                 // The star divider sits under the text, only where its art is assigned.
                 if (Flow.textDividerStarSprite != null)
                 {
-                    Image divider = UiFactory.CreateSpriteSlotImage("Divider", textRoot, Flow.textDividerStarSprite, Color.clear, true);
-                    UiFactory.SetAnchored(divider.rectTransform, new Vector2(0.5f, 0.3f), new Vector2(0.5f, 0.3f), Vector2.zero, new Vector2(240, 40));
+                    Image divider = UiFactory.CreateSpriteSlotImage(
+                        "Divider",
+                        textRoot,
+                        Flow.textDividerStarSprite,
+                        Color.clear,
+                        true
+                    );
+                    UiFactory.SetAnchored(
+                        divider.rectTransform,
+                        new Vector2(0.5f, 0.3f),
+                        new Vector2(0.5f, 0.3f),
+                        Vector2.zero,
+                        new Vector2(240, 40)
+                    );
                     divider.raycastTarget = false;
                 }
 
@@ -113,8 +139,13 @@ namespace FenraFen
         private void BuildLine(int lineIndex, string line)
         {
             GameObject lineObject = UiFactory.CreateUIObject("Line_" + (lineIndex + 1), linesRoot);
-            UiFactory.SetAnchored(lineObject.GetComponent<RectTransform>(), new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
-                new Vector2(0, -70f - lineIndex * lineHeight), new Vector2(line.Length * fontSize * 0.5f, lineHeight));
+            UiFactory.SetAnchored(
+                lineObject.GetComponent<RectTransform>(),
+                new Vector2(0.5f, 1f),
+                new Vector2(0.5f, 1f),
+                new Vector2(0, -70f - lineIndex * lineHeight),
+                new Vector2(line.Length * fontSize * 0.5f, lineHeight)
+            );
             lineObject.SetActive(false);
             _lineObjects.Add(lineObject);
 
@@ -125,7 +156,13 @@ namespace FenraFen
             int start = 0;
             foreach (Match match in Regex.Matches(line, @"(?<!\w)(?:" + erasable + @")(?!\w)"))
             {
-                AddPlainWords(lineObject.transform, prefix, ref piece, line.Substring(start, match.Index - start), start);
+                AddPlainWords(
+                    lineObject.transform,
+                    prefix,
+                    ref piece,
+                    line.Substring(start, match.Index - start),
+                    start
+                );
                 AddToken(lineObject.transform, "Word" + prefix + ++piece, match.Value, match.Index);
                 start = match.Index + match.Length;
             }
@@ -152,14 +189,32 @@ namespace FenraFen
             Image hover = null;
             if (Flow.textHoverOutlineSprite != null)
             {
-                hover = UiFactory.CreateSpriteSlotImage("Hover", token, Flow.textHoverOutlineSprite, Color.clear, false);
+                hover = UiFactory.CreateSpriteSlotImage(
+                    "Hover",
+                    token,
+                    Flow.textHoverOutlineSprite,
+                    Color.clear,
+                    false
+                );
                 UiFactory.Stretch(hover.gameObject, -8, -8, -4, -4);
                 hover.raycastTarget = false;
                 hover.enabled = false;
             }
 
-            Image underline = UiFactory.CreateSpriteSlotImage("Underline", token, Flow.textUnderlineSprite, new Color(0.97f, 0.72f, 0.48f, 0.7f), false);
-            UiFactory.SetAnchored(underline.rectTransform, new Vector2(0, 0.12f), new Vector2(1, 0.12f), Vector2.zero, new Vector2(0, 4));
+            Image underline = UiFactory.CreateSpriteSlotImage(
+                "Underline",
+                token,
+                Flow.textUnderlineSprite,
+                new Color(0.97f, 0.72f, 0.48f, 0.7f),
+                false
+            );
+            UiFactory.SetAnchored(
+                underline.rectTransform,
+                new Vector2(0, 0.12f),
+                new Vector2(1, 0.12f),
+                Vector2.zero,
+                new Vector2(0, 4)
+            );
             underline.raycastTarget = false;
             underline.enabled = false;
 
@@ -193,7 +248,14 @@ namespace FenraFen
 
         private Text CreateWordText(string name, Transform parent, string word)
         {
-            Text text = UiFactory.CreateText(name, parent, word, fontSize, TextAnchor.MiddleCenter, new Color(0.88f, 0.86f, 0.8f));
+            Text text = UiFactory.CreateText(
+                name,
+                parent,
+                word,
+                fontSize,
+                TextAnchor.MiddleCenter,
+                new Color(0.88f, 0.86f, 0.8f)
+            );
             text.horizontalOverflow = HorizontalWrapMode.Overflow;
             return text;
         }
@@ -236,8 +298,21 @@ namespace FenraFen
 
         private void CreateRuntimeNextButton(Transform parent)
         {
-            nextButton = UiFactory.CreateButton("NextButton", parent, "", new Vector2(150, 50), new Color(0, 0, 0, 0), new Color(0.84f, 0.74f, 0.58f, 0.92f));
-            UiFactory.SetAnchored(nextButton.GetComponent<RectTransform>(), new Vector2(0.85f, 0.1f), new Vector2(0.85f, 0.1f), Vector2.zero, new Vector2(150, 50));
+            nextButton = UiFactory.CreateButton(
+                "NextButton",
+                parent,
+                "",
+                new Vector2(150, 50),
+                new Color(0, 0, 0, 0),
+                new Color(0.84f, 0.74f, 0.58f, 0.92f)
+            );
+            UiFactory.SetAnchored(
+                nextButton.GetComponent<RectTransform>(),
+                new Vector2(0.85f, 0.1f),
+                new Vector2(0.85f, 0.1f),
+                Vector2.zero,
+                new Vector2(150, 50)
+            );
         }
 
         /// <summary>
