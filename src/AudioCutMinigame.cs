@@ -77,8 +77,13 @@ namespace FenraFen
         {
             if (panelRoot == null)
             {
-                Image panel = UiFactory.CreateSpriteSlotImage("VoiceMessagePanel", transform,
-                    Flow != null ? Flow.audioPanelSprite : null, new Color(0.07f, 0.075f, 0.085f), false);
+                Image panel = UiFactory.CreateSpriteSlotImage(
+                    "VoiceMessagePanel",
+                    transform,
+                    Flow != null ? Flow.audioPanelSprite : null,
+                    new Color(0.07f, 0.075f, 0.085f),
+                    false
+                );
                 UiFactory.SetAnchored(
                     panel.rectTransform,
                     new Vector2(0.5f, 0.5f),
@@ -104,8 +109,13 @@ namespace FenraFen
 
             if (progressLine == null)
             {
-                Image line = UiFactory.CreateSpriteSlotImage("ProgressLine", segments[0].transform.parent,
-                    Flow != null ? Flow.audioProgressLineSprite : null, new Color(0.92f, 0.9f, 0.86f, 0.9f), false);
+                Image line = UiFactory.CreateSpriteSlotImage(
+                    "ProgressLine",
+                    segments[0].transform.parent,
+                    Flow != null ? Flow.audioProgressLineSprite : null,
+                    new Color(0.92f, 0.9f, 0.86f, 0.9f),
+                    false
+                );
                 line.raycastTarget = false;
                 progressLine = line.rectTransform;
                 progressLine.sizeDelta = new Vector2(4, 24);
@@ -120,8 +130,14 @@ namespace FenraFen
         private void CreatePlayButton()
         {
             Sprite sprite = Flow != null ? Flow.audioPlayButtonSprite : null;
-            playButton = UiFactory.CreateButton("PlayButton", panelRoot, sprite != null ? string.Empty : "▶",
-                new Vector2(90, 90), new Color(0.16f, 0.16f, 0.18f), new Color(0.92f, 0.9f, 0.86f));
+            playButton = UiFactory.CreateButton(
+                "PlayButton",
+                panelRoot,
+                sprite != null ? string.Empty : "▶",
+                new Vector2(90, 90),
+                new Color(0.16f, 0.16f, 0.18f),
+                new Color(0.92f, 0.9f, 0.86f)
+            );
             UiFactory.SetAnchored(
                 playButton.GetComponent<RectTransform>(),
                 new Vector2(0.08f, 0.5f),
@@ -154,9 +170,11 @@ namespace FenraFen
                     false
                 );
                 float h = SegmentHeights[i];
-                UiFactory.SetAnchored(segment.rectTransform,
+                UiFactory.SetAnchored(
+                    segment.rectTransform,
                     new Vector2((i + 0.1f) / SegmentCount, (1f - h) / 2f),
-                    new Vector2((i + 0.9f) / SegmentCount, (1f + h) / 2f));
+                    new Vector2((i + 0.9f) / SegmentCount, (1f + h) / 2f)
+                );
                 segments[i] = segment;
             }
         }

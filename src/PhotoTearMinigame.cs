@@ -75,7 +75,13 @@ namespace FenraFen
                 new Vector2(600, 420)
             );
 
-            photoImage = UiFactory.CreateSpriteSlotImage("PhotoImage", root.transform, null, PhotoFallbackColor, true);
+            photoImage = UiFactory.CreateSpriteSlotImage(
+                "PhotoImage",
+                root.transform,
+                null,
+                PhotoFallbackColor,
+                true
+            );
             UiFactory.Stretch(photoImage.gameObject, 0, 0, 0, 0);
             photoImage.raycastTarget = false;
             Text label = UiFactory.CreateText(

@@ -150,7 +150,9 @@ namespace FenraFen
             _lineObjects.Add(lineObject);
 
             // Whole words only, case-sensitive: the chosen name, or the narrator's own words.
-            string erasable = variant == TextEraseVariant.Self ? "Я|меня|Мне|я" : Regex.Escape(Flow.GetLovedPersonName());
+            string erasable = variant == TextEraseVariant.Self
+                ? "Я|меня|Мне|я"
+                : Regex.Escape(Flow.GetLovedPersonName());
             string prefix = "_" + (lineIndex + 1) + "_";
             int piece = 0;
             int start = 0;
@@ -228,8 +230,13 @@ namespace FenraFen
             // Left pivot, so the strike grows from the word's left edge; it stays after the erase.
             Image smear = UiFactory.CreateImage("Smear", token, Color.clear);
             smear.sprite = Flow.GetRandomTextSmearSprite();
-            UiFactory.SetAnchored(smear.rectTransform, new Vector2(0, 0.5f), new Vector2(1, 0.5f), Vector2.zero,
-                new Vector2(0, smear.sprite != null ? lineHeight * 0.8f : fontSize * 0.22f));
+            UiFactory.SetAnchored(
+                smear.rectTransform,
+                new Vector2(0, 0.5f),
+                new Vector2(1, 0.5f),
+                Vector2.zero,
+                new Vector2(0, smear.sprite != null ? lineHeight * 0.8f : fontSize * 0.22f)
+            );
             smear.rectTransform.pivot = new Vector2(0, 0.5f);
             smear.raycastTarget = false;
 
@@ -263,9 +270,13 @@ namespace FenraFen
         private void PlaceAt(RectTransform rt, int charIndex, int length, float padding)
         {
             float charWidth = fontSize * 0.5f;
-            UiFactory.SetAnchored(rt, new Vector2(0, 0.5f), new Vector2(0, 0.5f),
+            UiFactory.SetAnchored(
+                rt,
+                new Vector2(0, 0.5f),
+                new Vector2(0, 0.5f),
                 new Vector2((charIndex + length * 0.5f) * charWidth, 0),
-                new Vector2(length * charWidth + padding * 2f, lineHeight - 8f));
+                new Vector2(length * charWidth + padding * 2f, lineHeight - 8f)
+            );
         }
 
         private void OnTokenClicked(WordEraseTokenView token)
