@@ -77,9 +77,20 @@ namespace FenraFen
         {
             if (panelRoot == null)
             {
-                Image panel = UiFactory.CreateSpriteSlotImage("VoiceMessagePanel", transform,
-                    Flow != null ? Flow.audioPanelSprite : null, new Color(0.07f, 0.075f, 0.085f), false);
-                UiFactory.SetAnchored(panel.rectTransform, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(960, 240));
+                Image panel = UiFactory.CreateSpriteSlotImage(
+                    "VoiceMessagePanel",
+                    transform,
+                    Flow != null ? Flow.audioPanelSprite : null,
+                    new Color(0.07f, 0.075f, 0.085f),
+                    false
+                );
+                UiFactory.SetAnchored(
+                    panel.rectTransform,
+                    new Vector2(0.5f, 0.5f),
+                    new Vector2(0.5f, 0.5f),
+                    Vector2.zero,
+                    new Vector2(960, 240)
+                );
                 panel.raycastTarget = false;
                 panelRoot = panel.rectTransform;
             }
@@ -98,8 +109,13 @@ namespace FenraFen
 
             if (progressLine == null)
             {
-                Image line = UiFactory.CreateSpriteSlotImage("ProgressLine", segments[0].transform.parent,
-                    Flow != null ? Flow.audioProgressLineSprite : null, new Color(0.92f, 0.9f, 0.86f, 0.9f), false);
+                Image line = UiFactory.CreateSpriteSlotImage(
+                    "ProgressLine",
+                    segments[0].transform.parent,
+                    Flow != null ? Flow.audioProgressLineSprite : null,
+                    new Color(0.92f, 0.9f, 0.86f, 0.9f),
+                    false
+                );
                 line.raycastTarget = false;
                 progressLine = line.rectTransform;
                 progressLine.sizeDelta = new Vector2(4, 24);
@@ -114,9 +130,21 @@ namespace FenraFen
         private void CreatePlayButton()
         {
             Sprite sprite = Flow != null ? Flow.audioPlayButtonSprite : null;
-            playButton = UiFactory.CreateButton("PlayButton", panelRoot, sprite != null ? string.Empty : "▶",
-                new Vector2(90, 90), new Color(0.16f, 0.16f, 0.18f), new Color(0.92f, 0.9f, 0.86f));
-            UiFactory.SetAnchored(playButton.GetComponent<RectTransform>(), new Vector2(0.08f, 0.5f), new Vector2(0.08f, 0.5f), Vector2.zero, new Vector2(90, 90));
+            playButton = UiFactory.CreateButton(
+                "PlayButton",
+                panelRoot,
+                sprite != null ? string.Empty : "▶",
+                new Vector2(90, 90),
+                new Color(0.16f, 0.16f, 0.18f),
+                new Color(0.92f, 0.9f, 0.86f)
+            );
+            UiFactory.SetAnchored(
+                playButton.GetComponent<RectTransform>(),
+                new Vector2(0.08f, 0.5f),
+                new Vector2(0.08f, 0.5f),
+                Vector2.zero,
+                new Vector2(90, 90)
+            );
             playButton.GetComponentInChildren<Text>().raycastTarget = false;
             if (Flow != null) Flow.ApplyButtonArt(playButton, sprite);
         }
@@ -124,17 +152,29 @@ namespace FenraFen
         private void CreateSegments()
         {
             GameObject row = UiFactory.CreateUIObject("WaveformRow", panelRoot);
-            UiFactory.SetAnchored(row.GetComponent<RectTransform>(), new Vector2(0.16f, 0.2f), new Vector2(0.96f, 0.8f));
+            UiFactory.SetAnchored(
+                row.GetComponent<RectTransform>(),
+                new Vector2(0.16f, 0.2f),
+                new Vector2(0.96f, 0.8f)
+            );
 
             Sprite sprite = Flow != null ? Flow.audioSegmentSprite : null;
             segments = new Image[SegmentCount];
             for (int i = 0; i < SegmentCount; i++)
             {
-                Image segment = UiFactory.CreateSpriteSlotImage("Segment" + (i + 1), row.transform, sprite, PlainBarColor, false);
+                Image segment = UiFactory.CreateSpriteSlotImage(
+                    "Segment" + (i + 1),
+                    row.transform,
+                    sprite,
+                    PlainBarColor,
+                    false
+                );
                 float h = SegmentHeights[i];
-                UiFactory.SetAnchored(segment.rectTransform,
+                UiFactory.SetAnchored(
+                    segment.rectTransform,
                     new Vector2((i + 0.1f) / SegmentCount, (1f - h) / 2f),
-                    new Vector2((i + 0.9f) / SegmentCount, (1f + h) / 2f));
+                    new Vector2((i + 0.9f) / SegmentCount, (1f + h) / 2f)
+                );
                 segments[i] = segment;
             }
         }
@@ -204,9 +244,21 @@ namespace FenraFen
         private void CreateRuntimeNextButton()
         {
             Sprite sprite = Flow != null ? Flow.audioNextButtonSprite : null;
-            nextButton = UiFactory.CreateButton("NextButton", transform, sprite != null ? string.Empty : "Далее  →",
-                new Vector2(160, 50), new Color(0, 0, 0, 0), new Color(0.84f, 0.74f, 0.58f, 0.92f));
-            UiFactory.SetAnchored(nextButton.GetComponent<RectTransform>(), new Vector2(0.5f, 0.3f), new Vector2(0.5f, 0.3f), Vector2.zero, new Vector2(160, 50));
+            nextButton = UiFactory.CreateButton(
+                "NextButton",
+                transform,
+                sprite != null ? string.Empty : "Далее  →",
+                new Vector2(160, 50),
+                new Color(0, 0, 0, 0),
+                new Color(0.84f, 0.74f, 0.58f, 0.92f)
+            );
+            UiFactory.SetAnchored(
+                nextButton.GetComponent<RectTransform>(),
+                new Vector2(0.5f, 0.3f),
+                new Vector2(0.5f, 0.3f),
+                Vector2.zero,
+                new Vector2(160, 50)
+            );
             nextButton.transition = Selectable.Transition.None;
             nextButton.GetComponentInChildren<Text>().raycastTarget = false;
             if (Flow != null) Flow.ApplyButtonArt(nextButton, sprite);
