@@ -84,12 +84,6 @@ namespace UnityEngine
                 go.transform.DetachFromParent();
                 MarkDestroyed(go);
             }
-            else if (obj is Component c)
-            {
-                if (c is Behaviour b && c.gameObject.activeInHierarchy) b.Deactivate();
-                DestroyComponent(c);
-                c.gameObject.RemoveComponent(c);
-            }
         }
 
         static void MarkDestroyed(GameObject go)
@@ -101,11 +95,7 @@ namespace UnityEngine
 
         static void DestroyComponent(Component c)
         {
-            if (c is Behaviour b)
-            {
-                if (b.awoken) Call(b, "OnDestroy");
-                Behaviours.Remove(b);
-            }
+            if (c is Behaviour b) Behaviours.Remove(b);
             c.destroyed = true;
         }
 
@@ -206,7 +196,6 @@ namespace UnityEngine
         public float alpha = 1f;
         public bool interactable = true;
         public bool blocksRaycasts = true;
-        public bool ignoreParentGroups;
     }
 
     public class Camera : Behaviour { }

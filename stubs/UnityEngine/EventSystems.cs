@@ -38,7 +38,6 @@ namespace UnityEngine.EventSystems
                 {
                     if (!group.enabled) continue;
                     if (!group.blocksRaycasts) return false;
-                    if (group.ignoreParentGroups) return true;
                 }
             }
             return true;

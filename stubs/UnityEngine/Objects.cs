@@ -21,7 +21,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
@@ -60,7 +59,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -82,8 +80,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)_components.FirstOrDefault(c => c is T && !c.destroyed);
 
         public T[] GetComponents<T>() => _components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
-
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.FindInChildren<T>(includeInactive);
 
         public static GameObject Find(string name)
         {
@@ -116,8 +112,6 @@ namespace UnityEngine
         }
 
         internal IEnumerable<Component> Components => _components;
-
-        internal void RemoveComponent(Component c) => _components.Remove(c);
     }
 
     public class Component : Object
@@ -140,22 +134,11 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool _enabled = true;
         internal bool awoken, started;
 
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                if (!awoken || !gameObject.activeInHierarchy) return;
-                Engine.Call(this, value ? "OnEnable" : "OnDisable");
-            }
-        }
+        public bool enabled { get; set; } = true;
 
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 
         internal void Activate()
         {
@@ -164,13 +147,9 @@ namespace UnityEngine
                 awoken = true;
                 Engine.Call(this, "Awake");
             }
-            if (_enabled && !destroyed && gameObject.activeInHierarchy) Engine.Call(this, "OnEnable");
         }
 
-        internal virtual void Deactivate()
-        {
-            if (awoken && _enabled) Engine.Call(this, "OnDisable");
-        }
+        internal virtual void Deactivate() { }
     }
 
     public class MonoBehaviour : Behaviour
@@ -225,8 +204,6 @@ namespace UnityEngine
         public Transform parent => _parent;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -426,7 +403,6 @@ namespace UnityEngine
                 {
                     case WaitForSeconds _: return Time.time >= _resumeTime - 1e-5f;
                     case WaitUntil until: return until.predicate();
-                    case Coroutine other: return other.Finished;
                     default: return true;
                 }
             }

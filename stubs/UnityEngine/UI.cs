@@ -16,18 +16,16 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => GetComponent<RectTransform>();
     }
 
-    public class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
 
         public Sprite sprite;
         public Type type;
         public bool preserveAspect;
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         string _text = "";
 
@@ -76,7 +74,7 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         public bool interactable = true;
         public Transition transition = Transition.ColorTint;
@@ -92,7 +90,6 @@ namespace UnityEngine.UI
                 {
                     if (!group.enabled) continue;
                     if (!group.interactable) return false;
-                    if (group.ignoreParentGroups) return true;
                 }
             }
             return true;
@@ -167,7 +164,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine }
 
         string _text = "";
 
