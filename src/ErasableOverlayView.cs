@@ -137,6 +137,16 @@ namespace FenraFen
         private void TryCreateEditableSpriteCopy()
         {
             _canEditTexture = false;
+            if (_runtimeSprite != null)
+            {
+                Destroy(_runtimeSprite);
+            }
+
+            if (_runtimeTexture != null)
+            {
+                Destroy(_runtimeTexture);
+            }
+
             _runtimeTexture = null;
             _runtimeSprite = null;
 

@@ -1534,19 +1534,17 @@ namespace FenraFen
             string replacementLower = replacement.ToLower(new System.Globalization.CultureInfo("ru-RU"));
             string replacementUpper = replacement.ToUpper(new System.Globalization.CultureInfo("ru-RU"));
 
-            // Uppercase is replaced before capitalized, and capitalized before lowercase. Each
-            // pattern matches case-sensitively, so the order does not change which text is hit.
-            // Every occurrence in the string is replaced, including inside longer words.
-            return value
-                .Replace("ЛИЗА", replacementUpper)
-                .Replace("Лиза", replacement)
-                .Replace("лиза", replacementLower)
-                .Replace("GARDATIX", replacementUpper)
-                .Replace("Gardatix", replacement)
-                .Replace("gardatix", replacementLower)
-                .Replace("LISA", replacementUpper)
-                .Replace("Lisa", replacement)
-                .Replace("lisa", replacementLower);
+            // Uppercase, capitalized and lowercase forms each take the name in the same case. Each
+            // pattern matches case-sensitively, all in one pass, so an inserted name is never
+            // matched again. Every occurrence in the string is replaced, including inside longer
+            // words.
+            return System.Text.RegularExpressions.Regex.Replace(
+                value,
+                "ЛИЗА|Лиза|лиза|GARDATIX|Gardatix|gardatix|LISA|Lisa|lisa",
+                match => match.Value == match.Value.ToUpperInvariant()
+                    ? replacementUpper
+                    : char.IsUpper(match.Value[0]) ? replacement : replacementLower
+            );
         }
 
         private void LoadLovedPersonName()

@@ -302,6 +302,7 @@ namespace FenraFen
             _wipeZone.minWipeDistance = minWipeDistance;
             _wipeZone.onWipeCompleted = OnLipstickWipeCompleted;
             _wipeZone.ResetZone();
+            _wipeZone.enabled = true;
         }
 
         private static void DisableLegacyPixelErase(Image image)
@@ -490,6 +491,7 @@ namespace FenraFen
         {
             if (objectNextButton == null) return;
             objectNextButton.gameObject.SetActive(false);
+            objectNextButton.interactable = true;
             // Resetting the CanvasGroup here means the next show always fades in from zero.
             _nextButtonGroup = objectNextButton.GetComponent<CanvasGroup>();
             if (_nextButtonGroup == null) _nextButtonGroup = objectNextButton.gameObject.AddComponent<CanvasGroup>();

@@ -970,6 +970,7 @@ namespace FenraFen
             // The button is deactivated after the appearance is prepared, so the listener and art
             // are ready before ShowNextButtonRoutine reactivates it.
             nextButton.gameObject.SetActive(false);
+            nextButton.interactable = true;
             _nextButtonGroup = nextButton.GetComponent<CanvasGroup>();
             if (_nextButtonGroup == null)
             {

@@ -16,7 +16,7 @@ public class PhoneTests
     {
         using var s = new Session();
         AddLine(id + "_end");
-        s.StartStep<PhoneSwipeMinigame>(p => p.variant = variant);
+        var phone = s.StartStep<PhoneSwipeMinigame>(p => p.variant = variant);
         s.Run("wait 2");
         Assert.Contains(message, s.Show());
 
@@ -37,6 +37,13 @@ public class PhoneTests
         Assert.Equal(1f, s.Find("NextButton").GetComponent<CanvasGroup>().alpha);
         s.Run("click NextButton", "click NextButton", "wait 1", "click NextButton", "wait 1");
         Assert.Equal(1, s.Completions);
+
+        // Begun again on the same instance, the reused Next button takes clicks again.
+        phone.Begin();
+        s.Run("wait 2");
+        foreach (string name in incoming) s.Run("drag " + name + " 0.5 0.5 2 0.5", "wait 0.3");
+        s.Run("wait 3", "click NextButton", "wait 1");
+        Assert.Equal(2, s.Completions);
     }
 
     [Fact]
@@ -65,7 +72,7 @@ public class PhoneTests
     {
         using var s = new Session();
         AddLine("object_end");
-        s.StartStep<ObjectEraseMinigame>();
+        var mug = s.StartStep<ObjectEraseMinigame>();
         Assert.Null(s.Find("LipstickImage"));
         s.Run("wait 2");
         foreach (float alpha in new[] { 0.58f, 0.28f })
@@ -82,5 +89,12 @@ public class PhoneTests
         Assert.Equal(0, s.Completions);
         s.Run("wait 1.2");
         Assert.Equal(1, s.Completions);
+
+        // Begun again on the same instance, the wipe zone and the Next button work again.
+        mug.Begin();
+        s.Run("wait 2");
+        for (int i = 0; i < 3; i++) s.Run("drag LipstickImage 0 0.5 1 0.5", "wait 0.6");
+        s.Run("click NextButton", "wait 1.2");
+        Assert.Equal(2, s.Completions);
     }
 }

@@ -47,6 +47,16 @@ public class TextEraseTests
     }
 
     [Fact]
+    public void NameHoldingTheDefaultNameIsInsertedWhole()
+    {
+        using var s = new Session();
+        s.StartGame("Елизавета");
+        s.WaitFor(() => s.Find("Line_3") != null);
+        Assert.Equal("Елизавета", TextOf(s, "Word_1_1/Text"));
+        Assert.Equal("Елизавета", TextOf(s, "Word_3_6/Text"));
+    }
+
+    [Fact]
     public void Text2ErasesTheSelfWordsAndIgnoresPlainWords()
     {
         using var s = new Session();

@@ -84,6 +84,7 @@ namespace UnityEngine
                 go.transform.DetachFromParent();
                 MarkDestroyed(go);
             }
+            else obj.destroyed = true;
         }
 
         static void MarkDestroyed(GameObject go)
