@@ -793,8 +793,8 @@ namespace FenraFen
                 new Vector2(540f, 480f)
             );
 
-            Image park = window.AddComponent<Image>();
-            park.color = new Color(0.06f, 0.06f, 0.07f, 0.96f);
+            Image panel = window.AddComponent<Image>();
+            panel.color = new Color(0.06f, 0.06f, 0.07f, 0.96f);
 
             Text title = UiFactory.CreateText(
                 "Title",
