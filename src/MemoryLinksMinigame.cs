@@ -28,7 +28,7 @@ namespace FenraFen
 
         private static readonly string[] NodeKeys = { "Name", "Photo", "Messages", "Voice", "Mug" };
 
-        private readonly MemoryArrowView[] _arrows = new MemoryArrowView[5];
+        private readonly MemoryArrowView[] _arrows = new MemoryArrowView[NodeKeys.Length];
         private bool _completionStarted;
         private Coroutine _flashRoutine;
 
